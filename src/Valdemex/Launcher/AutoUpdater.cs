@@ -52,7 +52,7 @@ namespace Valdemex.Launcher
             try
             {
                 // Read URL
-                var uri = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase) + @"\UpdateServerArgs.txt");
+                var uri = new Uri(new Uri(Assembly.GetExecutingAssembly().CodeBase), "UpdateServerArgs.txt");
                 // CodeBase is a file URI, so AbsolutePath holds escaped characters such as %20 for
                 // a space, and unescaping turns it back into a usable file path. A missing file
                 // throws here and ends up in the catch below.

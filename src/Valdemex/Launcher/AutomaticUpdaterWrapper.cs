@@ -161,7 +161,7 @@ namespace Valdemex.Launcher
 				Assembly asm = Assembly.GetExecutingAssembly();
 
 				// Get arguments from file
-				Uri file = new Uri( Path.GetDirectoryName(asm.CodeBase) + "\\UpdateServerArgs.txt");
+				Uri file = new Uri(new Uri(asm.CodeBase), "UpdateServerArgs.txt");
 				// Only the first line of UpdateServerArgs.txt is used, as the updater command
 				// line; an empty file gives null. A missing file throws and ends as InitFailed.
 				TextReader tr = File.OpenText(Uri.UnescapeDataString(file.AbsolutePath));

@@ -74,7 +74,7 @@ namespace Valdemex.Launcher
 	            Assembly asm = Assembly.GetExecutingAssembly();
 
 	            // Load config ini file
-                Uri iniPath = new Uri( Path.GetDirectoryName(asm.CodeBase) + "\\config.ini");
+                Uri iniPath = new Uri(new Uri(asm.CodeBase), "config.ini");
                 // CodeBase is a file URI, so AbsolutePath has spaces escaped; unescaping turns
                 // "C:/Games/My%20Launcher/config.ini" into "C:/Games/My Launcher/config.ini".
                 configIniFullPath = Uri.UnescapeDataString(iniPath.AbsolutePath);
@@ -136,7 +136,7 @@ namespace Valdemex.Launcher
 	        {
 	            Assembly asm = Assembly.GetExecutingAssembly();
 
-				Uri languages = new Uri(Path.GetDirectoryName(asm.CodeBase) + "\\Languages.loc");
+				Uri languages = new Uri(new Uri(asm.CodeBase), "Languages.loc");
 				log.Info("Loading language file..." + Uri.UnescapeDataString(languages.AbsolutePath));
 	            if (!Translator.Load(Uri.UnescapeDataString(languages.AbsolutePath), language) )
 	            {

@@ -144,12 +144,9 @@ namespace Valdemex.Launcher
 									ptw.Dispose();
 									ptw = null;										
 									if(m_ReadyToSend != null)
-										m_ReadyToSend(m_strProfileFile);
+										m_ReadyToSend(strLastProfileFile);
 									// reset counter
 									iProfileRecords = 0;
-									// This line goes only to the session log; the new profile file
-									// opens on the next non-empty event.
-									continue;
 								}
 
 								// we need to open up a new file

@@ -774,6 +774,7 @@ namespace Valdemex.Launcher
             if (!timerUI.IsEnabled)
             {
                 timerUI.Start();
+                timerRefreshFeed.Start();
             }
 
             // Update launcher

@@ -220,7 +220,7 @@ namespace Valdemex.Launcher
         private static ImageSource LoadResource( String image )
         {
             ImageSourceConverter imageConverter = new ImageSourceConverter();
-            string path = "pack://application:,,/Resources/" + image;
+            string path = "pack://application:,,,/Resources/" + image;
             ImageSource button = (ImageSource)imageConverter.ConvertFromString(path);
             return button;
         }
