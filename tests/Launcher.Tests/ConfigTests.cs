@@ -50,13 +50,16 @@ namespace Launcher.Tests
 
             Assert.True(config.Init(), config.ErrorMessage);
             Assert.Equal(Dir + "\\PatchData\\", config.WorkingDir);
+            // No Patch_Dir in either registry hive here.
+            Assert.Equal(Dir + "\\GameData\\", config.GameDir);
             Assert.Equal("http://localhost:8000/game/version.txt", (string)config.ConfigFile.GetValue("NET", "VERSION_URL", ""));
         }
 
         [Fact]
         public void SetLanguageFallsBackToEnglish()
         {
-            Environment.CurrentDirectory = Dir;
+            // Started from another folder: the language file is still the one beside the launcher.
+            Environment.CurrentDirectory = Path.GetTempPath();
             Assert.True(Translator.Load(LanguageFile, "French"));
             Assert.Equal("OUI", Translator.GetText(StringId.LAUNCHER_UCASE_YES));
 

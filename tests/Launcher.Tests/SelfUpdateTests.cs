@@ -156,6 +156,25 @@ namespace Launcher.Tests
         }
 
         [Fact]
+        public void WrapperReportsACancelAndAnAbortedClose()
+        {
+            Serve("1.0.0.0");
+            AutomaticUpdaterWrapper wrapper = new AutomaticUpdaterWrapper();
+            List<AutomaticUpdaterWrapper.ErrorState> errors = new List<AutomaticUpdaterWrapper.ErrorState>();
+            wrapper.Error += (state, title, message) => errors.Add(state);
+            wrapper.Init();
+
+            // The backend raises these two as plain EventHandler events, with plain event args.
+            object backend = typeof(AutomaticUpdaterWrapper).GetField("auBackend", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wrapper);
+            foreach (string name in new[] { "Cancelled", "ClosingAborted" })
+            {
+                ((EventHandler)backend.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(backend))(backend, EventArgs.Empty);
+            }
+
+            Assert.Equal(new[] { AutomaticUpdaterWrapper.ErrorState.Cancelled, AutomaticUpdaterWrapper.ErrorState.ClosingAborted }, errors.ToArray());
+        }
+
+        [Fact]
         public void WrapperWithoutArgsFileFailsToInit()
         {
             File.Delete(ArgsFile);

@@ -237,7 +237,8 @@ namespace Valdemex.Launcher
         //Is called if the user cancelled the close.
         private void auBackend_ClosingAborted(object sender, EventArgs e)
         {
-            wyDay.Controls.FailArgs fe = (wyDay.Controls.FailArgs)e;
+            // A plain EventHandler: e carries no FailArgs, so the title is set here.
+            wyDay.Controls.FailArgs fe = e as wyDay.Controls.FailArgs ?? new wyDay.Controls.FailArgs { ErrorTitle = "Launcher closing aborted" };
             auBackend_UpdateError(fe.ErrorTitle, fe.ErrorMessage);
         }
 
@@ -278,7 +279,8 @@ namespace Valdemex.Launcher
         //Is called if the user cancels the update.
         private void auBackend_Cancelled(object sender, EventArgs e)
         {
-            wyDay.Controls.FailArgs fe = (wyDay.Controls.FailArgs)e;
+            // A plain EventHandler: e carries no FailArgs, so the title is set here.
+            wyDay.Controls.FailArgs fe = e as wyDay.Controls.FailArgs ?? new wyDay.Controls.FailArgs { ErrorTitle = "Launcher update cancelled" };
             auBackend_UpdateError(fe.ErrorTitle, fe.ErrorMessage);
         }
 

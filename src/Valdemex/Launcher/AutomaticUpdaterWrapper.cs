@@ -384,7 +384,8 @@ namespace Valdemex.Launcher
 		void auBackend_ClosingAborted(object sender, EventArgs e)
 		{
 			OnChangeState(UpdateState.DoneError);
-			FailArgs args = (FailArgs)e;
+			// A plain EventHandler: e carries no FailArgs, so the title is set here.
+			FailArgs args = e as FailArgs ?? new FailArgs { ErrorTitle = "Launcher closing aborted" };
 			OnUpdateError(args.ErrorTitle, args.ErrorMessage, ErrorState.ClosingAborted);
 		}
 
@@ -437,7 +438,8 @@ namespace Valdemex.Launcher
 		void auBackend_Cancelled(object sender, EventArgs e)
 		{
 			OnChangeState(UpdateState.DoneError);
-			FailArgs args = (FailArgs)e;
+			// A plain EventHandler: e carries no FailArgs, so the title is set here.
+			FailArgs args = e as FailArgs ?? new FailArgs { ErrorTitle = "Launcher update cancelled" };
 			OnUpdateError(args.ErrorTitle, args.ErrorMessage, ErrorState.Cancelled);
 
 		}

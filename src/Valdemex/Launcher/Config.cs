@@ -159,8 +159,7 @@ namespace Valdemex.Launcher
 				return false;
 			}
 
-			// SetLanguage loads "Languages.loc" by relative name, which resolves against the
-			// process's current directory rather than the launcher folder used above.
+			// SetLanguage loads "Languages.loc" from the launcher folder, as above.
 			SetLanguage(settings.Language);
 
 			return true;
@@ -195,7 +194,8 @@ namespace Valdemex.Launcher
 		public bool SetLanguage(string language)
 		{
             Settings settings = new Settings();
-			bool success = Translator.Load("Languages.loc", language);
+			string languageFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Languages.loc");
+			bool success = Translator.Load(languageFile, language);
 			if (success == true)
 			{
 				settings.Language = language;
@@ -206,7 +206,7 @@ namespace Valdemex.Launcher
 				ErrorMessage = "Fail to set language [" + language + "]";
 				log.Error(ErrorMessage);
 				//Fallback to english to prevent ui from crashing
-				success = Translator.Load("Languages.loc", "English");
+				success = Translator.Load(languageFile, "English");
 			}
             if( success == false )
             {
@@ -271,9 +271,11 @@ namespace Valdemex.Launcher
 			// APPLICATION/PATH names the subkey under SOFTWARE\Valdemex in both registry hives.
 			string prot = (string)ConfigFile.GetValue("APPLICATION", "PATH", "MMDoC-Launcher");
 
-			RegistryKey key = Registry.CurrentUser.OpenSubKey( "SOFTWARE\\Valdemex\\" + prot + "\\", false );
-			if( key != null )
-				return (string)key.GetValue("Language", "" );
+			using (RegistryKey key = Registry.CurrentUser.OpenSubKey( "SOFTWARE\\Valdemex\\" + prot + "\\", false ))
+			{
+				if( key != null )
+					return (string)key.GetValue("Language", "" );
+			}
 
 			return "";
 		}
@@ -298,15 +300,19 @@ namespace Valdemex.Launcher
             WorkingDir = Path.GetDirectoryName( Assembly.GetExecutingAssembly().Location) + "\\PatchData\\";
             GameDir = defaultGameDir;
 	        // A Patch_Dir under CurrentUser wins. Otherwise the LocalMachine value is used, and
-	        // when that key is missing GameDir becomes empty rather than the GameData default.
+	        // when that is missing or empty GameDir keeps the GameData default.
 	        if (key != null && key.GetValue("Patch_Dir") != null)
 	        {
 	            GameDir = (string)key.GetValue("Patch_Dir", defaultGameDir);
 	        }
             else
 	        {
-	            GameDir = RegistryFallback("SOFTWARE\\Valdemex\\" + prot + "\\", "Patch_Dir");
+	            string patchDir = RegistryFallback("SOFTWARE\\Valdemex\\" + prot + "\\", "Patch_Dir");
+	            if (patchDir.Length > 0)
+	                GameDir = patchDir;
 	        }
+	        if (key != null)
+	            key.Close();
 
 			log.Info("Creating new working directory  " + WorkingDir);
 			
@@ -330,6 +336,8 @@ namespace Valdemex.Launcher
 				// Copy the value from LocalMachine to CurrentUser
 				RegistryKey setValue = Registry.CurrentUser.CreateSubKey(keyPath);
 				setValue.SetValue(key, value);
+				setValue.Close();
+				baseDir.Close();
                 return value;
 			}
 			return "";

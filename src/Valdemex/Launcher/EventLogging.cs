@@ -152,9 +152,9 @@ namespace Valdemex.Launcher
 								// we need to open up a new file
 								if(m_strProfileFile.Length > 0)
 								{
-									ptw = new StreamWriter(m_strProfileFile);
-									iProfileRecords = 0;
 									strLastProfileFile = m_strProfileFile;  // remember a working file to set file marker correctly in next iteration
+									ptw = new StreamWriter(strLastProfileFile);
+									iProfileRecords = 0;
 								}
 							}
 
@@ -175,7 +175,7 @@ namespace Valdemex.Launcher
 										ptw.Dispose();
 										ptw = null;
 										if(m_ReadyToSend != null)
-											m_ReadyToSend(m_strProfileFile);
+											m_ReadyToSend(strLastProfileFile);
 									}
 								}
 							}

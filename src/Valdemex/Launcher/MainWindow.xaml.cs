@@ -297,11 +297,12 @@ namespace Valdemex.Launcher
         {
             log.Info("Getting registry language locale id");
             string sAppPath = (string)config.GetValue("APPLICATION", "PATH", "MMDoC-Launcher");
-            RegistryKey reg = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Valdemex\\" + sAppPath + "\\", false); // Open Application's registry locations
-
-            if (reg != null)
+            using (RegistryKey reg = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Valdemex\\" + sAppPath + "\\", false)) // Open Application's registry locations
             {
-                return (string)reg.GetValue("Language", "");
+                if (reg != null)
+                {
+                    return (string)reg.GetValue("Language", "");
+                }
             }
 
             return "";
@@ -368,6 +369,7 @@ namespace Valdemex.Launcher
 
 			string url = (string)config.GetValue("BLOOMBERG", "STORAGE_URL", "");
 			System.Collections.Generic.List<string> directories = new System.Collections.Generic.List<string>();
+            System.Collections.Generic.List<HdReportManager> managers = new System.Collections.Generic.List<HdReportManager>();
 
             log.Info("Initializing report managers. Storage Url=" + url);
 
@@ -395,7 +397,7 @@ namespace Valdemex.Launcher
                 {
                     string directory = ExeDir + "\\" + folder;
                     directories.Add(directory);
-                    reportManagers.Add(new HdReportManager(new BloombergToRdvProxy.Settings(RdvApiKey, RdvApiKeyPrivate, bucket, url, 5 * 1000, directory, ".breport", 0, 0)));
+                    managers.Add(new HdReportManager(new BloombergToRdvProxy.Settings(RdvApiKey, RdvApiKeyPrivate, bucket, url, 5 * 1000, directory, ".breport", 0, 0)));
                 }
             }
 
@@ -418,7 +420,7 @@ namespace Valdemex.Launcher
                 {
                     string directory = ExeDir + "\\" + folder;
                     directories.Add(directory);
-                    reportManagers.Add(new HdReportManager(new BloombergToRdvProxy.Settings(RdvApiKey, RdvApiKeyPrivate, bucket, url, 5 * 1000, directory, ".log", 0, 0)));
+                    managers.Add(new HdReportManager(new BloombergToRdvProxy.Settings(RdvApiKey, RdvApiKeyPrivate, bucket, url, 5 * 1000, directory, ".log", 0, 0)));
                 }
             }
 
@@ -443,11 +445,16 @@ namespace Valdemex.Launcher
                 {
                     string directory = ExeDir + "\\" + folder;
                     directories.Add(directory);
-                    reportManagers.Add(new HdReportManager(new BloombergToRdvProxy.Settings(RdvApiKey, RdvApiKeyPrivate, bucket, url, 5 * 1000, directory, ".log", 0, 0)));
+                    managers.Add(new HdReportManager(new BloombergToRdvProxy.Settings(RdvApiKey, RdvApiKeyPrivate, bucket, url, 5 * 1000, directory, ".log", 0, 0)));
                 }
             }
 
-            this.reportManagers.ForEach(rm => rm.Start());
+            // Made and started once: a later call, for a new updater, only hands it the folders.
+            if (this.reportManagers.Count == 0)
+            {
+                this.reportManagers.AddRange(managers);
+                this.reportManagers.ForEach(rm => rm.Start());
+            }
 
             updater.IgnoreFolders = directories.ToArray();
             log.Info("Updater is ignoring folders: " + string.Join(", ", updater.IgnoreFolders));
@@ -542,7 +549,8 @@ namespace Valdemex.Launcher
                         fileInfo.Delete();
                         continue;
                     }
-                    String filename = Path.GetFileNameWithoutExtension(file).Replace(".log", "");
+                    // The whole name, so that rolled logs (Launcher.log.1) keep their number.
+                    String filename = Path.GetFileName(file).Replace(".log", "");
                     String newFilePath = launcherLogsToBloombersFolder + filename + "_" + DateTime.Now.ToString("yyyyMMdd_HH.mm.ss") + ".log";
                     
                     if (File.Exists(newFilePath)) { File.Delete(newFilePath); }
@@ -868,11 +876,16 @@ namespace Valdemex.Launcher
                 {
                     log.Error(e.Message + ". Check the path.");
                 }
+                else
+                {
+                    log.Error("Failed to start game", e);
+                }
                 isGameRunning = false;
             }
             catch (Exception e)
             {
                 log.Error("Failed to start game", e);
+                isGameRunning = false;
             }
         }
 
@@ -939,7 +952,8 @@ namespace Valdemex.Launcher
             // Save settings
             Valdemex.Launcher.Properties.Settings settings = new Valdemex.Launcher.Properties.Settings();
 
-            bool res = Translator.Load("Languages.loc", language);
+            string languageFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Languages.loc");
+            bool res = Translator.Load(languageFile, language);
             if(res)
             {
                 settings.Language = language;
@@ -948,7 +962,7 @@ namespace Valdemex.Launcher
             else
             {
                 log.Error("Fail to set language [" + language + "]");
-                res = Translator.Load("Languages.loc", "English");
+                res = Translator.Load(languageFile, "English");
             }
 
             if (res)

@@ -97,19 +97,22 @@ namespace Valdemex.Launcher
 
         void autoUpdate_DownloadProgress(int obj)
         {
-            // Acts only while the bar is hidden. A report of 100 at that point leaves the bar
-            // hidden and the state unchanged.
-            if (progress_update.Visibility != System.Windows.Visibility.Visible && obj != 100)
+            // Set here, in the order of the updater's events, so that a later error state is kept.
+            // A report of 100 leaves the state as it is.
+            if (obj != 100)
             {
                 CurrentState = UpdateState.InProgress;
-                // Controls may only be touched on their own thread, so the change is queued to the
-                // dispatcher.
-                Dispatcher.BeginInvoke(new Action(() =>
+            }
+            // Controls may only be touched, and read, on their own thread, so the change is queued
+            // to the dispatcher. The first report below 100 shows the bar; every report moves it.
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (progress_update.Visibility != System.Windows.Visibility.Visible && obj != 100)
                 {
                     progress_update.Visibility = System.Windows.Visibility.Visible;
-                    progress_update.Value = obj;
-                }));
-            }
+                }
+                progress_update.Value = obj;
+            }));
         }
 
         /// <summary>
