@@ -31,8 +31,8 @@ namespace Valdemex.Launcher
 
         private Utils.IniFile config;
         private Updater updater;
-        private string iLauncherVersion = "Unknown";
-        private string iGameVersion = "Unknown";
+        private string strLauncherVersion = "Unknown";
+        private string strGameVersion = "Unknown";
         private IpcServer ipcServer = new IpcServer();
         private System.Collections.Generic.List<HdReportManager> reportManagers = new System.Collections.Generic.List<HdReportManager>();
         private bool isUiConnected = true;
@@ -242,7 +242,7 @@ namespace Valdemex.Launcher
             try
             {
                 update.OpenClientFile("client.wyc");
-                iLauncherVersion = update.InstalledVersion;
+                strLauncherVersion = update.InstalledVersion;
             }
             catch (Exception ex)
             {
@@ -253,14 +253,14 @@ namespace Valdemex.Launcher
         private void FileReadyToBeSent(string strFileToBeSent)
         {
             log.Info("Sending file to storage: " + strFileToBeSent);
-            string launcherLogsToBloombersFolder = GetLauncherLogsToBloombergFolder();
+            string launcherLogsToBloombergFolder = GetLauncherLogsToBloombergFolder();
             try
             {
                 FileInfo fileInfo = new FileInfo(strFileToBeSent);
                 if (fileInfo.Length > 0)
                 {
                     String filename = Path.GetFileNameWithoutExtension(strFileToBeSent).Replace(".log", "");
-                    String newFilePath = launcherLogsToBloombersFolder + filename + "_" + DateTime.Now.ToString("yyyyMMdd_HH.mm.ss") + ".log";
+                    String newFilePath = launcherLogsToBloombergFolder + filename + "_" + DateTime.Now.ToString("yyyyMMdd_HH.mm.ss") + ".log";
                     
                     if (File.Exists(newFilePath)) { File.Delete(newFilePath); }
 
@@ -273,11 +273,11 @@ namespace Valdemex.Launcher
             }
         }
 
-        private string GetLocaleInfo(string lInfo)
+        private string GetLocaleInfo(string localeId)
         {
             string returnvalue = "";
 
-            switch (lInfo)
+            switch (localeId)
             {
                 case "1036": returnvalue = "French"; break;
                 case "1033": returnvalue = "English"; break;
@@ -343,8 +343,8 @@ namespace Valdemex.Launcher
             {
                 fReqSpace = 0.3;
             }
-            string strGameName = (string)config.GetValue("APPLICATION", "PATH", "MMDoC-Launcher");
-            RegistryKey reg = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Valdemex\\" + strGameName + "\\", false); // Open Application's registry locations
+            string strAppPath = (string)config.GetValue("APPLICATION", "PATH", "MMDoC-Launcher");
+            RegistryKey reg = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Valdemex\\" + strAppPath + "\\", false); // Open Application's registry locations
             string strWorkingDir = "C:\\MMDocTest\\";
             if (reg != null)
             {
@@ -537,7 +537,7 @@ namespace Valdemex.Launcher
                 return;
             }
 
-            string launcherLogsToBloombersFolder = GetLauncherLogsToBloombergFolder();
+            string launcherLogsToBloombergFolder = GetLauncherLogsToBloombergFolder();
 
             foreach (String file in files)
             {
@@ -551,7 +551,7 @@ namespace Valdemex.Launcher
                     }
                     // The whole name, so that rolled logs (Launcher.log.1) keep their number.
                     String filename = Path.GetFileName(file).Replace(".log", "");
-                    String newFilePath = launcherLogsToBloombersFolder + filename + "_" + DateTime.Now.ToString("yyyyMMdd_HH.mm.ss") + ".log";
+                    String newFilePath = launcherLogsToBloombergFolder + filename + "_" + DateTime.Now.ToString("yyyyMMdd_HH.mm.ss") + ".log";
                     
                     if (File.Exists(newFilePath)) { File.Delete(newFilePath); }
 
@@ -707,20 +707,20 @@ namespace Valdemex.Launcher
             {
                 try
                 {
-                    string string_gen = "";
-                    string_gen += "LauncherDownloadProgress ";
-                    string_gen += "{";
-                    string_gen += string.Format("\"computername\":\"{0}\"", eventLogging.ComputerName);
-                    string_gen += string.Format(",\"guid\":\"{0}\"", eventLogging.GeneratedGuid);
-                    string_gen += string.Format(",\"datetime\":\"{0}\"", Valdemex.Utils.DateTimeUtils.GetIso8601DateTimeUtc(System.DateTime.UtcNow));
-                    string_gen += string.Format(",\"version\":\"{0}\"", args.VersionName);
-                    string_gen += string.Format(",\"peertype\":\"{0}\"", args.SourcePeer.Type);
-                    string_gen += string.Format(",\"pieceindex\":{0}", args.SourcePeer.PieceIndex);
-                    string_gen += string.Format(",\"downloadspeed\":{0}", args.SourcePeer.DownloadSpeed);
-                    string_gen += string.Format(",\"uploadspeed\":{0}", args.SourcePeer.UploadSpeed);
-                    string_gen += string.Format(",\"host\":\"{0}\"", args.SourcePeer.Host);
-                    string_gen += "}";
-                    eventLogging.AddEvent(string_gen);
+                    string eventText = "";
+                    eventText += "LauncherDownloadProgress ";
+                    eventText += "{";
+                    eventText += string.Format("\"computername\":\"{0}\"", eventLogging.ComputerName);
+                    eventText += string.Format(",\"guid\":\"{0}\"", eventLogging.GeneratedGuid);
+                    eventText += string.Format(",\"datetime\":\"{0}\"", Valdemex.Utils.DateTimeUtils.GetIso8601DateTimeUtc(System.DateTime.UtcNow));
+                    eventText += string.Format(",\"version\":\"{0}\"", args.VersionName);
+                    eventText += string.Format(",\"peertype\":\"{0}\"", args.SourcePeer.Type);
+                    eventText += string.Format(",\"pieceindex\":{0}", args.SourcePeer.PieceIndex);
+                    eventText += string.Format(",\"downloadspeed\":{0}", args.SourcePeer.DownloadSpeed);
+                    eventText += string.Format(",\"uploadspeed\":{0}", args.SourcePeer.UploadSpeed);
+                    eventText += string.Format(",\"host\":\"{0}\"", args.SourcePeer.Host);
+                    eventText += "}";
+                    eventLogging.AddEvent(eventText);
                 }
                 catch(Exception ex)
                 {
@@ -759,8 +759,6 @@ namespace Valdemex.Launcher
 
 		void OnDownloadStarted(object sender, DownloadStartedCallbackArgs args)
 		{
-			Updater updater = (Updater)sender;
-
 			this.Dispatcher.BeginInvoke(new Action(() =>
 			{
                 eventLogging.NewDownload();
@@ -795,7 +793,7 @@ namespace Valdemex.Launcher
                 EnablePlayButton(true);
             }
 
-            InvokeWebScript("setLauncherVersion", iLauncherVersion);
+            InvokeWebScript("setLauncherVersion", strLauncherVersion);
             
 
             string versionTarget = (string)config.GetValue("NET", "VERSION_TARGET", "");
@@ -805,7 +803,7 @@ namespace Valdemex.Launcher
         void GameExited(object sender, EventArgs e)
         {
             log.Info("Game Exited");
-            Process process = (System.Diagnostics.Process)sender;
+            Process process = (Process)sender;
             
             try
             {
@@ -925,21 +923,21 @@ namespace Valdemex.Launcher
                     diag.ShowDialog();
                 }
 
-                string string_gen = "";
-                string_gen += "LauncherDiagnostic ";
-                string_gen += "{";
-                string_gen += string.Format("\"computername\":\"{0}\"", eventLogging.ComputerName);
-                string_gen += string.Format(",\"guid\":\"{0}\"", eventLogging.GeneratedGuid);
-                string_gen += string.Format(",\"datetime\":\"{0}\"", Valdemex.Utils.DateTimeUtils.GetIso8601DateTimeUtc(System.DateTime.UtcNow));
-                string_gen += string.Format(",\"lpd\":\"{0}\"", diag.lpd);
-                string_gen += string.Format(",\"upnp\":\"{0}\"", diag.upnp);
-                string_gen += string.Format(",\"web\":\"{0}\"", diag.versionFile);
-                string_gen += string.Format(",\"tracker\":\"{0}\"", diag.tracker);
-                string_gen += string.Format(",\"torrent\":\"{0}\"", diag.torrentClient);
-                string_gen += string.Format(",\"uploadspeed\":\"{0}\"", diag.uploadSpeed);
-                string_gen += string.Format(",\"downloadspeed\":\"{0}\"", diag.downloadSpeed);
-                string_gen += "}";
-                eventLogging.AddEvent(string_gen);
+                string eventText = "";
+                eventText += "LauncherDiagnostic ";
+                eventText += "{";
+                eventText += string.Format("\"computername\":\"{0}\"", eventLogging.ComputerName);
+                eventText += string.Format(",\"guid\":\"{0}\"", eventLogging.GeneratedGuid);
+                eventText += string.Format(",\"datetime\":\"{0}\"", Valdemex.Utils.DateTimeUtils.GetIso8601DateTimeUtc(System.DateTime.UtcNow));
+                eventText += string.Format(",\"lpd\":\"{0}\"", diag.lpd);
+                eventText += string.Format(",\"upnp\":\"{0}\"", diag.upnp);
+                eventText += string.Format(",\"web\":\"{0}\"", diag.versionFile);
+                eventText += string.Format(",\"tracker\":\"{0}\"", diag.tracker);
+                eventText += string.Format(",\"torrent\":\"{0}\"", diag.torrentClient);
+                eventText += string.Format(",\"uploadspeed\":\"{0}\"", diag.uploadSpeed);
+                eventText += string.Format(",\"downloadspeed\":\"{0}\"", diag.downloadSpeed);
+                eventText += "}";
+                eventLogging.AddEvent(eventText);
             }
             catch(Exception ex)
             {
@@ -1084,7 +1082,7 @@ namespace Valdemex.Launcher
                 dbTotalDownloadSpeed        = updater.TotalDownloadSpeed;
                 dbTotalDownloadAmount       = updater.TotalDownloadSize;
                 dbDownloadAmount            = updater.AmountDownloaded;
-                iGameVersion                = updater.LatestVersionName;
+                strGameVersion                = updater.LatestVersionName;
             }
 
             InvokeWebScript("updateLoader", iProgress);
@@ -1097,7 +1095,7 @@ namespace Valdemex.Launcher
             InvokeWebScript("setDownloadedAmount", dbDownloadAmount);
             InvokeWebScript("setErrorMsg", strErrorMessage);
             InvokeWebScript("setInfoMsg", strStatusMessage);
-            InvokeWebScript("refreshGameVersion", iGameVersion);
+            InvokeWebScript("refreshGameVersion", strGameVersion);
         }
 
         #region Other Events
@@ -1200,14 +1198,14 @@ namespace Valdemex.Launcher
         {
             log.Info("Sending file to storage: " + dxDiagFilename);
 
-            string launcherLogsToBloombersFolder = GetLauncherLogsToBloombergFolder();
+            string launcherLogsToBloombergFolder = GetLauncherLogsToBloombergFolder();
             try
             {
                 FileInfo fileInfo = new FileInfo(dxDiagFilename);
                 if (fileInfo.Length > 0)
                 {
                     String filename = Path.GetFileNameWithoutExtension(dxDiagFilename).Replace(".log", "");
-                    String newFilePath = launcherLogsToBloombersFolder + filename + "_" + DateTime.Now.ToString("yyyyMMdd_HH.mm.ss") + ".log";
+                    String newFilePath = launcherLogsToBloombergFolder + filename + "_" + DateTime.Now.ToString("yyyyMMdd_HH.mm.ss") + ".log";
                     
                     if (File.Exists(newFilePath)) { File.Delete(newFilePath); }
 
@@ -1258,7 +1256,7 @@ namespace Valdemex.Launcher
             {
                 string retryPrompt;
                 ErrorWindow errorWindow;
-                ErrorWindow patchErroWindow;
+                ErrorWindow patchErrorWindow;
                 switch (error.Reason)
                 {
                     case ErrorReason.DeleteFailed:
@@ -1281,10 +1279,10 @@ namespace Valdemex.Launcher
                     case ErrorReason.DecompressFailed:
                     case ErrorReason.ApplyFailed:
                         retryPrompt = Valdemex.Localization.Translator.GetText(Valdemex.Localization.StringId.LAUNCHER_SETUP_ERRORPATCHINGRETRYPROMPT);
-                        patchErroWindow = new ErrorWindow(retryPrompt, Valdemex.Localization.Translator.GetText(Valdemex.Localization.StringId.LAUNCHER_UCASE_YES), Valdemex.Localization.Translator.GetText(Valdemex.Localization.StringId.LAUNCHER_UCASE_NO));
-                        patchErroWindow.Owner = this;
-                        patchErroWindow.ShowDialog();
-                        TryUpdateRecover = patchErroWindow.Retry;
+                        patchErrorWindow = new ErrorWindow(retryPrompt, Valdemex.Localization.Translator.GetText(Valdemex.Localization.StringId.LAUNCHER_UCASE_YES), Valdemex.Localization.Translator.GetText(Valdemex.Localization.StringId.LAUNCHER_UCASE_NO));
+                        patchErrorWindow.Owner = this;
+                        patchErrorWindow.ShowDialog();
+                        TryUpdateRecover = patchErrorWindow.Retry;
                         break;
 
                     default:
