@@ -109,7 +109,7 @@ namespace Valdemex.Launcher
 	        Settings settings = new Settings();
 	        try
 	        {
-	            // The setting "Language" is empty when launacher starts for first time; we get the language setting from 
+	            // The setting "Language" is empty when launcher starts for first time; we get the language setting from 
                 // the ini file [LOCALIZATION] section
                 // After that we setup the language setting and save it in the application settings configuration folder
                 // of the launcher. 
@@ -173,12 +173,12 @@ namespace Valdemex.Launcher
 		private bool SetupLanguage()
 		{
 			log.Info("Setting up current Launcher language");
-			string lid = GetRegistryLanguageLocaleId();
-			string lLangId = GetLocaleInfo(lid);
-			if (lLangId.Length > 0)
+			string localeId = GetRegistryLanguageLocaleId();
+			string localeInfo = GetLocaleInfo(localeId);
+			if (localeInfo.Length > 0)
 			{
 				Settings settings = new Settings();
-				settings.Language = lLangId;
+				settings.Language = localeInfo;
 				log.Info("Language set to " + settings.Language);
 				settings.Save();
 			}
@@ -225,11 +225,11 @@ namespace Valdemex.Launcher
 		/// gives "English". Unknown or empty ids give "", which SetupLanguage treats as keeping the
 		/// stored language.
 		/// </summary>
-		private string GetLocaleInfo(string lInfo)
+		private string GetLocaleInfo(string localeId)
 		{
 			string ret = "";
 
-			switch (lInfo)
+			switch (localeId)
 			{
 				case "1036":
                     ret = "French";
@@ -269,9 +269,9 @@ namespace Valdemex.Launcher
 			log.Info("Getting registry language locale id");
 			
 			// APPLICATION/PATH names the subkey under SOFTWARE\Valdemex in both registry hives.
-			string prot = (string)ConfigFile.GetValue("APPLICATION", "PATH", "MMDoC-Launcher");
+			string appPath = (string)ConfigFile.GetValue("APPLICATION", "PATH", "MMDoC-Launcher");
 
-			using (RegistryKey key = Registry.CurrentUser.OpenSubKey( "SOFTWARE\\Valdemex\\" + prot + "\\", false ))
+			using (RegistryKey key = Registry.CurrentUser.OpenSubKey( "SOFTWARE\\Valdemex\\" + appPath + "\\", false ))
 			{
 				if( key != null )
 					return (string)key.GetValue("Language", "" );
@@ -293,9 +293,9 @@ namespace Valdemex.Launcher
 			if( Double.TryParse( spaceRequired, out dSpaceRequired ) == false )
 				dSpaceRequired = 0.3;
 
-			string prot = (string)ConfigFile.GetValue( "APPLICATION", "PATH", "MMDoC-Launcher");
+			string appPath = (string)ConfigFile.GetValue( "APPLICATION", "PATH", "MMDoC-Launcher");
 
-			RegistryKey key = Registry.CurrentUser.OpenSubKey( "SOFTWARE\\Valdemex\\" + prot + "\\", false );
+			RegistryKey key = Registry.CurrentUser.OpenSubKey( "SOFTWARE\\Valdemex\\" + appPath + "\\", false );
             string defaultGameDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\GameData\\";
             WorkingDir = Path.GetDirectoryName( Assembly.GetExecutingAssembly().Location) + "\\PatchData\\";
             GameDir = defaultGameDir;
@@ -307,7 +307,7 @@ namespace Valdemex.Launcher
 	        }
             else
 	        {
-	            string patchDir = RegistryFallback("SOFTWARE\\Valdemex\\" + prot + "\\", "Patch_Dir");
+	            string patchDir = RegistryFallback("SOFTWARE\\Valdemex\\" + appPath + "\\", "Patch_Dir");
 	            if (patchDir.Length > 0)
 	                GameDir = patchDir;
 	        }
@@ -328,16 +328,16 @@ namespace Valdemex.Launcher
 		/// <returns>Value of the key</returns>
 		private string RegistryFallback(string keyPath, string key)
 		{
-			RegistryKey baseDir = Registry.LocalMachine.OpenSubKey(keyPath, false);
-			if (baseDir != null)
+			RegistryKey machineKey = Registry.LocalMachine.OpenSubKey(keyPath, false);
+			if (machineKey != null)
 			{
-				string value = (string)baseDir.GetValue(key, "");
+				string value = (string)machineKey.GetValue(key, "");
 
 				// Copy the value from LocalMachine to CurrentUser
-				RegistryKey setValue = Registry.CurrentUser.CreateSubKey(keyPath);
-				setValue.SetValue(key, value);
-				setValue.Close();
-				baseDir.Close();
+				RegistryKey userKey = Registry.CurrentUser.CreateSubKey(keyPath);
+				userKey.SetValue(key, value);
+				userKey.Close();
+				machineKey.Close();
                 return value;
 			}
 			return "";
