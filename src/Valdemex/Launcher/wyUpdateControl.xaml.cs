@@ -52,24 +52,24 @@ namespace Valdemex.Launcher
             add
             {
                 Action<UpdateState> current;
-                Action<UpdateState> tValue = this.updateDone;
+                Action<UpdateState> previous = this.updateDone;
                 do
                 {
-                    current = tValue;
-                    tValue = System.Threading.Interlocked.CompareExchange(ref this.updateDone, (Action<UpdateState>)Delegate.Combine(current, value), tValue);
+                    current = previous;
+                    previous = System.Threading.Interlocked.CompareExchange(ref this.updateDone, (Action<UpdateState>)Delegate.Combine(current, value), previous);
                 }
-                while ((Object)tValue != (Object)current);
+                while ((Object)previous != (Object)current);
             }
             remove
             {
                 Action<UpdateState> current;
-                Action<UpdateState> tValue = this.updateDone;
+                Action<UpdateState> previous = this.updateDone;
                 do
                 {
-                    current = tValue;
-                    tValue = System.Threading.Interlocked.CompareExchange(ref this.updateDone, (Action<UpdateState>)Delegate.Remove(current, value), tValue);
+                    current = previous;
+                    previous = System.Threading.Interlocked.CompareExchange(ref this.updateDone, (Action<UpdateState>)Delegate.Remove(current, value), previous);
                 }
-                while ((Object)tValue != (Object)current);
+                while ((Object)previous != (Object)current);
             }
         }
 
@@ -95,11 +95,11 @@ namespace Valdemex.Launcher
             autoUpdate.Init();
         }
 
-        void autoUpdate_DownloadProgress(int obj)
+        void autoUpdate_DownloadProgress(int progress)
         {
             // Set here, in the order of the updater's events, so that a later error state is kept.
             // A report of 100 leaves the state as it is.
-            if (obj != 100)
+            if (progress != 100)
             {
                 CurrentState = UpdateState.InProgress;
             }
@@ -107,11 +107,11 @@ namespace Valdemex.Launcher
             // to the dispatcher. The first report below 100 shows the bar; every report moves it.
             Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (progress_update.Visibility != System.Windows.Visibility.Visible && obj != 100)
+                if (progress_update.Visibility != System.Windows.Visibility.Visible && progress != 100)
                 {
                     progress_update.Visibility = System.Windows.Visibility.Visible;
                 }
-                progress_update.Value = obj;
+                progress_update.Value = progress;
             }));
         }
 
@@ -119,9 +119,9 @@ namespace Valdemex.Launcher
         /// The host is not told here. It hears of the error only when the continue button is
         /// released.
         /// </summary>
-        void autoUpdate_Error(AutomaticUpdaterWrapper.ErrorState arg1, String arg2, String arg3)
+        void autoUpdate_Error(AutomaticUpdaterWrapper.ErrorState error, String title, String message)
         {
-            SetAutoUpdateText(arg2);
+            SetAutoUpdateText(title);
             CurrentState = UpdateState.Error;
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
@@ -135,9 +135,9 @@ namespace Valdemex.Launcher
             SendUpdateStatusMessage();
         }
 
-        void autoUpdate_ChangeState(AutomaticUpdaterWrapper.UpdateState obj, String msg)
+        void autoUpdate_ChangeState(AutomaticUpdaterWrapper.UpdateState state, String msg)
         {
-            switch (obj)
+            switch (state)
             {
                 case AutomaticUpdaterWrapper.UpdateState.Checking:
                     SetAutoUpdateText(msg);
@@ -224,8 +224,7 @@ namespace Valdemex.Launcher
         {
             ImageSourceConverter imageConverter = new ImageSourceConverter();
             string path = "pack://application:,,,/Resources/" + image;
-            ImageSource button = (ImageSource)imageConverter.ConvertFromString(path);
-            return button;
+            return (ImageSource)imageConverter.ConvertFromString(path);
         }
 
         private void ButtonGrid_Continue_MouseDown(object sender, MouseButtonEventArgs e)
