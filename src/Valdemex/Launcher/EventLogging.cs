@@ -52,11 +52,10 @@ namespace Valdemex.Launcher
 			m_iRecords = iRecords;
 
 			// generate GUID
-			Guid myguid = Guid.NewGuid();
-			m_strGuid = myguid.ToString();
+			m_strGuid = Guid.NewGuid().ToString();
 			
 			// generate computername
-			m_strComputer = Environment.MachineName.ToString();
+			m_strComputer = Environment.MachineName;
 
 			// event log file
 			m_strEventFile = AssembleFilename("Events");

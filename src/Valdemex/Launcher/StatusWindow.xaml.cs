@@ -91,7 +91,7 @@ namespace Valdemex.Launcher
             try
             {
                 string outString;
-                outString = string.Format("Patcher\r\nTotal Progress: {0}%\r\n\r\nVersion: {1}\r\nProgress: {2}%\r\n{3}: {4}", args.TotalProgress, args.VersionName, args.Progress, args.State.ToString(), args.Message);
+                outString = string.Format("Patcher\r\nTotal Progress: {0}%\r\n\r\nVersion: {1}\r\nProgress: {2}%\r\n{3}: {4}", args.TotalProgress, args.VersionName, args.Progress, args.State, args.Message);
                 this.Dispatcher.BeginInvoke(new System.Action(delegate () { patchInfo.Text = outString; }));
             }
             catch (Exception)
@@ -105,7 +105,7 @@ namespace Valdemex.Launcher
         /// </summary>
         private string SizeToUnitString(long sizeInBytes)
         {
-            float size = (float)sizeInBytes;
+            float size = sizeInBytes;
             string unit = "B";
 
             if( size >= 1024.0f ) { size /= 1024f; unit = "kB"; }
