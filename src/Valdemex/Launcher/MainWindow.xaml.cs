@@ -1082,7 +1082,7 @@ namespace Valdemex.Launcher
                 dbTotalDownloadSpeed        = updater.TotalDownloadSpeed;
                 dbTotalDownloadAmount       = updater.TotalDownloadSize;
                 dbDownloadAmount            = updater.AmountDownloaded;
-                strGameVersion                = updater.LatestVersionName;
+                strGameVersion              = updater.LatestVersionName;
             }
 
             InvokeWebScript("updateLoader", iProgress);
